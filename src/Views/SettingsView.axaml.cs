@@ -1,0 +1,36 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.Templates;
+using Avalonia.Media;
+using WelbeFen.Models;
+using WelbeFen.Service;
+
+namespace WelbeFen.Views;
+
+/// <summary>
+/// View for label printer settings; all data comes through bindings declared in SettingsView.axaml.
+/// </summary>
+public class SettingsView : UserControl
+{
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+
+    
+/// <summary>
+/// Passing false skips loading the markup, leaving the control without its declared content.
+/// </summary>
+public void InitializeComponent(global::System.Boolean loadXaml = true)
+{
+if (loadXaml)
+{
+global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+}
+}
+}
