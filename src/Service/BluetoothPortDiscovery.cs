@@ -133,7 +133,7 @@ public static class BluetoothPortDiscovery
             return EzplProbe.Identify(
                 text => serial.Write(text),
                 () => serial.BytesToRead > 0 ? serial.ReadExisting() : string.Empty,
-                skipInterface: true);
+                readConfig: true);
         }
         finally
         {

@@ -262,7 +262,7 @@ public class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        var statusResponse = await Printer.QueryAsync("~S,CHECK", keepAlive: true, multiLine: true, repeat: 2, idleGapMs: 12000);
+        var statusResponse = await Printer.QueryAsync("~S,CHECK", true, 2, 12000, true);
         var (code, description, ready) = ConfigParserService.ParseStatus(statusResponse);
         StatusCode = code;
         // An empty code means no parsable answer, so the parser's description is replaced with the
@@ -277,7 +277,7 @@ public class MainWindowViewModel : ViewModelBase
         PrinterPage.ApplyStatus(code, StatusIsOk, ready);
         Diagnostics.ApplyStatus(code, StatusDescription, StatusIsOk);
 
-        var configText = await Printer.QueryAsync("^XGET,CONFIG", keepAlive: false);
+        var configText = await Printer.QueryAsync("^XGET,CONFIG", false);
         var config = ConfigParserService.ParseConfig(configText);
         // An empty config leaves the previous model, serial and detail in place instead of
         // blanking them.

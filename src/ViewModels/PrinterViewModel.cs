@@ -490,7 +490,7 @@ public class PrinterViewModel : SectionViewModel
         this.RaisePropertyChanged(nameof(MediaSummary));
     }
 
-    private ActionTile CreateTile(string title, string icon, string code, Func<Task> action, TileKind kind = TileKind.Normal)
+    private ActionTile CreateTile(string title, string icon, string code, Func<Task> action, TileKind kind = TileKind.Action)
     {
         return new ActionTile
         {

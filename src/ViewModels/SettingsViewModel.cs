@@ -340,7 +340,7 @@ public class SettingsViewModel : SectionViewModel
         {
             // The configuration text can take several seconds to arrive, so the first
             // probe waits up to 12 s.
-            var raw = await Printer.QueryAsync("^XGET,CONFIG", waitForPrompt: false, timeoutSeconds: 3, firstProbeTimeoutMs: 12000, retryNonBlockingDrain: true);
+            var raw = await Printer.QueryAsync("^XGET,CONFIG", false, 3, 12000, true);
             var config = ConfigParserService.ParseConfig(raw);
             if (config.IsEmpty)
             {
@@ -635,7 +635,7 @@ public class SettingsViewModel : SectionViewModel
 
     private async Task<NetworkSettings> QueryNetworkAsync()
     {
-        var raw = await Printer.QueryAsync("^NS", waitForPrompt: false, timeoutSeconds: 3, firstProbeTimeoutMs: 5000, retryNonBlockingDrain: false);
+        var raw = await Printer.QueryAsync("^NS", false, 3, 5000, false);
         return ConfigParserService.ParseNetworkSettings(raw);
     }
 

@@ -10,17 +10,4 @@ public partial class DiagnosticsView : UserControl
     {
         InitializeComponent();
     }
-
-    /// <summary>
-    /// Passing false skips loading the markup, leaving the control without its XAML-defined
-    /// children.
-    /// </summary>
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

@@ -15,22 +15,10 @@ namespace WelbeFen.Views;
 /// <summary>
 /// View for label printer settings; all data comes through bindings declared in SettingsView.axaml.
 /// </summary>
-public class SettingsView : UserControl
+public partial class SettingsView : UserControl
 {
     public SettingsView()
     {
         InitializeComponent();
     }
-
-    
-/// <summary>
-/// Passing false skips loading the markup, leaving the control without its declared content.
-/// </summary>
-public void InitializeComponent(global::System.Boolean loadXaml = true)
-{
-if (loadXaml)
-{
-global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-}
-}
 }

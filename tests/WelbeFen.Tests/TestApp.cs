@@ -1,0 +1,36 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.ReactiveUI;
+using WelbeFen;
+using WelbeFen.Tests;
+
+[assembly: AvaloniaTestApplication(typeof(TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WelbeFen.Tests;
+
+/// <summary>The program's App, headless; LastRemotePort's file goes to a fresh folder per test.</summary>
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>Points the application data folder (XDG_CONFIG_HOME) at a new empty folder.</summary>
+    public static string FreshConfigHome()
+    {
+        string dir = Directory.CreateTempSubdirectory("welbefen-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+        return dir;
+    }
+
+    public static async Task WaitUntil(Func<bool> condition, int timeoutMs = 30000)
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.ElapsedMilliseconds > timeoutMs)
+                throw new TimeoutException("condition not met in time");
+            await Task.Delay(50);
+        }
+    }
+}
