@@ -59,12 +59,15 @@ public class PrinterViewModel : SectionViewModel
     public bool IsDumpMode
     {
         get => _isDumpMode;
-        private set => this.RaiseAndSetIfChanged(ref _isDumpMode, value);
+        private set
+        {
+            this.RaiseAndSetIfChanged(ref _isDumpMode, value);
+            this.RaisePropertyChanged(nameof(DumpModeTitle));
+        }
     }
 
     /// <summary>
-    /// Computed without its own change notice, so the title keeps its old text when IsDumpMode
-    /// flips.
+    /// Computed from IsDumpMode, whose setter raises its change notice.
     /// </summary>
     public string DumpModeTitle => IsDumpMode ? "Режим дампа включён" : "Режим дампа";
 
@@ -221,7 +224,7 @@ public class PrinterViewModel : SectionViewModel
         Tiles.Add(CreateTile("Тест печатающей головки", "IconChip", "~T", () => Printer.SendAsync("~T")));
         Tiles.Add(CreateTile("Тест звука", "IconGauge", "^XSET,BUZZER", BuzzerAsync));
         Tiles.Add(CreateTile("Тест отрезчика", "IconSliders", "^XSETCUT,DOCUTTING", CutterAsync));
-        Tiles.Add(CreateTile("Состояние", "IconCheck", "~S,CHECK", RefreshStatusAsync));
+        Tiles.Add(CreateTile("Состояние", "IconCheck", "~S,CHECK", QueryStatusAsync));
         Tiles.Add(CreateTile("Очистить буфер", "IconCancel", "~S,BUFCLR", () => Printer.SendAsync("~S,BUFCLR")));
         Tiles.Add(CreateTile("Перезапустить принтер", "IconReboot", "~Z", ResetAsync, TileKind.Danger));
         Tiles.Add(CreateTile("Заводские настройки", "IconWarn", "^Z", FactoryResetAsync, TileKind.Danger));
@@ -373,22 +376,24 @@ public class PrinterViewModel : SectionViewModel
         await Printer.SendAsync("^XSETCUT,DOCUTTING,1");
     }
 
-    public async Task RefreshStatusAsync()
+    public Task RefreshStatusAsync() => RunAsync(QueryStatusAsync, failureMessage: "Ошибка опроса состояния");
+
+    /// <summary>
+    /// The status query itself; the «Состояние» tile runs it inside the tile's own RunAsync.
+    /// </summary>
+    private async Task QueryStatusAsync()
     {
-        await RunAsync(async () =>
-        {
-            // Runs through RunAsync, so a second press while busy is dropped.
-            var raw = await Printer.QueryAsync("~S,CHECK", true, 3, 12000);
-            var (code, text, remaining) = ConfigParserService.ParseStatus(raw);
-            StatusCode = code.Length > 0 ? code : "—";
-            // We ask the printer itself, so a silent printer reports as such and
-            // never keeps the last link result on screen.
-            PrinterStatusText = code.Length == 0 ? "Принтер не ответил" : remaining > 0
-                ? $"{text} · в очереди {remaining}"
-                : text;
-            // Readiness comes from the fresh code; an empty code counts as not ready.
-            StatusIsOk = PrinterStatusCodes.IsReady(code);
-        }, failureMessage: "Ошибка опроса состояния");
+        // Runs through RunAsync, so a second press while busy is dropped.
+        var raw = await Printer.QueryAsync("~S,CHECK", true, 3, 12000);
+        var (code, text, remaining) = ConfigParserService.ParseStatus(raw);
+        StatusCode = code.Length > 0 ? code : "—";
+        // We ask the printer itself, so a silent printer reports as such and
+        // never keeps the last link result on screen.
+        PrinterStatusText = code.Length == 0 ? "Принтер не ответил" : remaining > 0
+            ? $"{text} · в очереди {remaining}"
+            : text;
+        // Readiness comes from the fresh code; an empty code counts as not ready.
+        StatusIsOk = PrinterStatusCodes.IsReady(code);
     }
 
     private async Task RefreshMileageAsync()

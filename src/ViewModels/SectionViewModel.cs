@@ -14,6 +14,7 @@ public abstract class SectionViewModel : ViewModelBase
     private bool _isBusy;
     private Action<object>? _navigate;
     private string _statusText = string.Empty;
+    private int _statusWrites;
 
     public string PageTitle { get; protected init; } = string.Empty;
 
@@ -48,7 +49,11 @@ public abstract class SectionViewModel : ViewModelBase
     public string StatusText
     {
         get => _statusText;
-        protected set => this.RaiseAndSetIfChanged(ref _statusText, value);
+        protected set
+        {
+            _statusWrites++;
+            this.RaiseAndSetIfChanged(ref _statusText, value);
+        }
     }
 
     /// <summary>
@@ -65,8 +70,11 @@ public abstract class SectionViewModel : ViewModelBase
         IsBusy = true;
         try
         {
+            int writes = _statusWrites;
             await action();
-            StatusText = string.IsNullOrEmpty(successMessage) ? "Готово" : successMessage;
+            // A status that the action set itself stands when no success message is given.
+            if (_statusWrites == writes || !string.IsNullOrEmpty(successMessage))
+                StatusText = string.IsNullOrEmpty(successMessage) ? "Готово" : successMessage;
         }
         catch (Exception ex)
         {

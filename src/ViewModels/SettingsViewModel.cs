@@ -50,7 +50,8 @@ public class SettingsViewModel : SectionViewModel
     private double _stopPositionMm;
     private bool _stopPositionEdited;
 
-    public string ReadSummary { get; private set; } = string.Empty;
+    private string _readSummary = string.Empty;
+    public string ReadSummary { get => _readSummary; private set => this.RaiseAndSetIfChanged(ref _readSummary, value); }
 
     // Printer resolution and minimap dimensions.
     private const double DotsPerMm = 8;
@@ -369,9 +370,10 @@ public class SettingsViewModel : SectionViewModel
         if (NumberText.TryParse(config.Speed, out var speed)) Speed = (int)Math.Round(speed);
         GapMm = config.GapMm;
 
-        // Any print mode containing "Рулон" is treated as continuous; a black-mark setting is read
-        // back as Gap because only those two kinds are derived here.
-        IsGapLabels = !config.PrintMode.Contains("Рулон", StringComparison.OrdinalIgnoreCase);
+        // The print mode that ConfigParserService writes for a zero gap ("Сплошная лента") is read as
+        // continuous; a black-mark setting is read back as Gap because only those two kinds are
+        // derived here.
+        IsGapLabels = !config.PrintMode.Contains("Сплошная лента", StringComparison.OrdinalIgnoreCase);
         _labelKind = IsGapLabels ? LabelKind.Gap : LabelKind.Continuous;
         _printerMode = config.Options.Contains("^AT", StringComparison.OrdinalIgnoreCase)
             ? PrinterMode.ThermalTransfer
