@@ -41,6 +41,7 @@ public sealed class StandInPrinter : IDisposable
         }
     }
 
+    public string Host => _host;
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
     public int HttpPort => _http is null ? 0 : ((IPEndPoint)_http.LocalEndpoint).Port;
 

@@ -13,7 +13,12 @@ namespace WelbeFen.Tests;
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    {
+        // The stand-in printer runs in the test process, on the same thread pool as the program's
+        // blocking reads: enough threads keep it answering at once, as a device would.
+        ThreadPool.SetMinThreads(64, 64);
+        return AppBuilder.Configure<App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
 
     /// <summary>Points the application data folder (XDG_CONFIG_HOME) at a new empty folder.</summary>
     public static string FreshConfigHome()
