@@ -105,7 +105,7 @@ public sealed class StandInPrinter : IDisposable
             TcpClient client;
             try
             {
-                client = await listener.AcceptTcpClientAsync(_stop.Token);
+                client = await listener.AcceptTcpClientAsync(_stop.Token).ConfigureAwait(false);
             }
             catch (Exception)
             {

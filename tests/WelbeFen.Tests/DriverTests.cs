@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reactive.Linq;
+using System.Text;
 using Avalonia.Headless.XUnit;
+using WelbeFen.API;
 using WelbeFen.Models;
 using WelbeFen.Service;
 using WelbeFen.Stubs;
@@ -106,5 +108,27 @@ public class DriverTests
             Assert.Equal(0, await rig.Vm.Printer.DownloadFirmwareAsync(firmware));
             await TestApp.WaitUntil(() => rig.Vm.Printer.Log.Any(e => e.Direction == LogDirection.Error && e.Text.StartsWith("Прошивку можно загрузить только по USB")));
         }
+    }
+
+    [AvaloniaFact]
+    public async Task GodexPrinterOpensNetAndNumberedPortsSendsRawAndSetsBaudrate()
+    {
+        using var rig = await Rig.StartAsync(connect: false);
+        var printer = new GodexPrinter();
+        Assert.True(printer.OpenNet("127.0.0.1", rig.Printer.Port));
+        printer.Send("~S,CHECK");
+        Assert.Equal("00,00000", printer.Read().Trim());
+        byte[] info = Encoding.ASCII.GetBytes("^XGET,PRINTINFO\r\n");
+        printer.SendRaw(info, info.Length);
+        Assert.Contains($"Label Count : {rig.Printer.Labels}", printer.Read());
+        Assert.Equal(0, printer.SetBaudrate(9600));
+
+        Rig.UsbSetting(rig.PtyPath);
+        Assert.True(printer.Open((PortType)0));
+        Assert.Equal(1, printer.SetBaudrate(9600));
+        printer.Send("~S,CHECK");
+        Assert.Equal("00,00000", printer.Read().Trim());
+        Assert.False(printer.Open((PortType)1));
+        printer.Close();
     }
 }
