@@ -253,9 +253,7 @@ namespace WelbeFen.Service
 
             if (upper.StartsWith("PORT NO"))
             {
-                // Fills IpAddress from the port line only while no IP has been read yet; an
-                // earlier IP line always wins.
-                config.IpAddress = string.IsNullOrEmpty(config.IpAddress) ? ValueAfter(line) : config.IpAddress;
+                // The port number is no address, and the config has no field for it.
                 return;
             }
 
@@ -509,7 +507,7 @@ namespace WelbeFen.Service
 
                 // The size group is optional; a line with a name and extension but no size still
                 // yields an item with an empty Size.
-                Match m = Regex.Match(l, @"^(?<name>[A-Za-z0-9_\-\.]{2,32})\s+(?<ext>TXT|GRF|SFP|TTF|TTE|BFP|FNT|PCX|BMP|DBF|DAT)\s+(?<size>\d+\s*KB)?", RegexOptions.IgnoreCase);
+                Match m = Regex.Match(l, @"^(?<name>[A-Za-z0-9_\-\.]{2,32})\s+(?<ext>TXT|GRF|SFP|TTF|TTE|BFP|FNT|PCX|BMP|DBF|DAT)(\s+(?<size>\d+\s*KB)?|$)", RegexOptions.IgnoreCase);
                 if (!m.Success)
                 {
                     continue;

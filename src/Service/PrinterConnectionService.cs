@@ -98,7 +98,7 @@ public class PrinterConnectionService
     {
         // Локальные порты трогают DLL — только под блокировкой, иначе проверка
         // опросила бы порт, занятый другой операцией.
-        var localTask = Task.Run(() =>
+        var localTask = DiscoverSafelyAsync(() => Task.Run(() =>
         {
             // An empty list here only drops the wired ports; Bluetooth and network discovery still
             // run.
@@ -108,14 +108,17 @@ public class PrinterConnectionService
             try
             {
                 // Probing opens and closes each port in turn, which is why it runs inside the
-                // lock.
-                return ListCandidatePorts().Where(ProbePort).ToList();
+                // lock; a live wired link is opened again afterwards.
+                var found = ListCandidatePorts().Where(ProbePort).ToList();
+                if (IsConnected && _currentPort is { IsRemote: false } wired)
+                    OpenPort(wired);
+                return found;
             }
             finally
             {
                 _io.Release();
             }
-        });
+        }), "портах USB / COM / LPT");
         var bluetoothTask = DiscoverSafelyAsync(()
             => BluetoothPortDiscovery.DiscoverAsync((direction, text) =>
                 AddLog(direction, text)), "Bluetooth");
@@ -196,6 +199,10 @@ public class PrinterConnectionService
                 try
                 {
                     local = ListCandidatePorts().Where(ProbePort).FirstOrDefault();
+                }
+                catch (Exception exception)
+                {
+                    AddLog(LogDirection.Error, $"Ошибка поиска принтеров в портах USB / COM / LPT: {exception.Message}");
                 }
                 finally
                 {

@@ -80,10 +80,9 @@ public class CalibrationViewModel : SectionViewModel
             // starts the measurement.
             await Task.Delay(300);
             await Printer.SendAsync("~S,SENSOR");
+            // Only a printer still on the link has taken the sensor choice.
+            if (Printer.IsConnected) ActiveSensor = command;
         }, $"{label}: датчик задан и откалиброван", "");
-        // This runs after RunAsync returns, so ActiveSensor changes even if sending the command
-        // failed.
-        ActiveSensor = command;
     }
 
     /// <summary>

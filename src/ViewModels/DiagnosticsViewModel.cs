@@ -116,7 +116,11 @@ public class DiagnosticsViewModel : SectionViewModel
     public string Communication
     {
         get => _communication;
-        private set => this.RaiseAndSetIfChanged(ref _communication, value);
+        private set
+        {
+            this.RaiseAndSetIfChanged(ref _communication, value);
+            this.RaisePropertyChanged(nameof(HasCommunication));
+        }
     }
 
     private string _communication = string.Empty;

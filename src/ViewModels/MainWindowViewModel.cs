@@ -20,6 +20,7 @@ public class MainWindowViewModel : ViewModelBase
     private bool _statusIsOk;
     private bool _isToastVisible;
     private Task _refreshing;
+    private DispatcherTimer _toastTimer;
     private PortInfo _selectedPort;
     private string _loadingText = "Подключение…";
     private bool _isOutputVisible = true;
@@ -71,7 +72,7 @@ public class MainWindowViewModel : ViewModelBase
     public string NetworkAddressText => HasNetworkAddress ? "IP " + Printer.NetworkAddress : string.Empty;
     public bool HasNetworkAddress => Printer.NetworkAddress.Length > 0;
 
-    public string StatusCode { get => _statusCode; private set => this.RaiseAndSetIfChanged(ref _statusCode, value); }
+    public string StatusCode { get => _statusCode; private set { this.RaiseAndSetIfChanged(ref _statusCode, value); this.RaisePropertyChanged(nameof(HasStatus)); } }
     public string StatusDescription { get => _statusDescription; private set { this.RaiseAndSetIfChanged(ref _statusDescription, value); this.RaisePropertyChanged(nameof(ChipText)); } }
     public bool StatusIsOk { get => _statusIsOk; private set => this.RaiseAndSetIfChanged(ref _statusIsOk, value); }
     public bool HasStatus => StatusCode.Length > 0;
@@ -188,6 +189,11 @@ public class MainWindowViewModel : ViewModelBase
             // are in.
             _ = RefreshMileageAsync();
             ShowToast("Подключено: " + port.Detail);
+        }
+        catch (Exception ex)
+        {
+            Printer.AddLog(LogDirection.Error, "Ошибка поиска принтера: " + ex.Message);
+            ShowToast("Принтер не найден");
         }
         finally
         {
@@ -320,9 +326,10 @@ public class MainWindowViewModel : ViewModelBase
     {
         CurrentPage = page;
         foreach (var item in Nav) item.IsSelected = item.Page == page;
-        // If the page is not in the side menu, the previous menu item stays selected. The
-        // SelectedNav setter assigns CurrentPage again with the same page.
-        SelectedNav = Nav.FirstOrDefault(n => n.Page == page) ?? SelectedNav;
+        // If the page is not in the side menu, the previous menu item stays selected and its page
+        // is not shown again. The SelectedNav setter assigns CurrentPage again with the same page.
+        var nav = Nav.FirstOrDefault(n => n.Page == page);
+        if (nav != null) SelectedNav = nav;
     }
 
     // --- Picker ---
@@ -526,7 +533,7 @@ public class MainWindowViewModel : ViewModelBase
 
     /// <summary>
     /// A toast can be requested from any thread and is shown on the UI thread. Each call starts its
-    /// own timer that hides the toast after 2.5 s.
+    /// own timer that hides the toast after 2.5 s, and stops the timer of the toast before it.
     /// </summary>
     public void ShowToast(string text)
     {
@@ -534,7 +541,8 @@ public class MainWindowViewModel : ViewModelBase
         {
             ToastText = text;
             IsToastVisible = true;
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
+            _toastTimer?.Stop();
+            var timer = _toastTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
             timer.Tick += (_, _) => { timer.Stop(); IsToastVisible = false; };
             timer.Start();
         }

@@ -30,11 +30,11 @@ public class PrinterViewModel : SectionViewModel
         PageTitle = "Принтер";
         PageSubtitle = "Подключение, быстрые действия и состояние узлов";
 
-        ToggleDumpCommand = ReactiveCommand.CreateFromTask(ToggleDumpAsync);
+        ToggleDumpCommand = ReactiveCommand.CreateFromTask(() => RunAsync(ToggleDumpAsync, failureMessage: "Ошибка режима дампа"));
         // Only flips the flag locally; nothing is sent to the printer.
         ToggleCommandModeCommand = ReactiveCommand.CreateFromTask(() => { IsCommandMode = !IsCommandMode; return Task.CompletedTask; });
-        SendCustomCommand = ReactiveCommand.CreateFromTask(SendCustomAsync);
-        QueryCustomCommand = ReactiveCommand.CreateFromTask(QueryCustomAsync);
+        SendCustomCommand = ReactiveCommand.CreateFromTask(() => RunAsync(SendCustomAsync, failureMessage: "Ошибка отправки команды"));
+        QueryCustomCommand = ReactiveCommand.CreateFromTask(() => RunAsync(QueryCustomAsync, failureMessage: "Ошибка запроса"));
         RefreshMileageCommand = ReactiveCommand.CreateFromTask(RefreshMileageAsync);
         RefreshStatusCommand = ReactiveCommand.CreateFromTask(RefreshStatusAsync);
         OpenSettingsCommand = ReactiveCommand.CreateFromTask(() =>
@@ -491,8 +491,13 @@ public class PrinterViewModel : SectionViewModel
         // rebind.
         PreviewBars = new ObservableCollection<BarcodeBar>();
         MediaSummary = "—";
+        SpeedText = DarkText = LabelSizeText = SensorText = "—";
         this.RaisePropertyChanged(nameof(PreviewBars));
         this.RaisePropertyChanged(nameof(MediaSummary));
+        this.RaisePropertyChanged(nameof(SpeedText));
+        this.RaisePropertyChanged(nameof(DarkText));
+        this.RaisePropertyChanged(nameof(LabelSizeText));
+        this.RaisePropertyChanged(nameof(SensorText));
     }
 
     private ActionTile CreateTile(string title, string icon, string code, Func<Task> action, TileKind kind = TileKind.Action)

@@ -86,14 +86,13 @@ public class SettingsViewModel : SectionViewModel
         };
 
         // These overwrite the field initialisers and must run before RebuildPreview and
-        // RefreshSegments so the first preview and segment highlight match them. _speedIndex 1 is
-        // the 3 ips entry in Speeds while _speed is 2, so the highlighted speed differs from Speed
-        // until a speed is picked or read.
+        // RefreshSegments so the first preview and segment highlight match them. _speedIndex 0 is
+        // the 2 ips entry in Speeds, the same as _speed.
         _labelWidthMm = 35;
         _labelHeightMm = 10;
         _darkness = 14;
         _speed = 2;
-        _speedIndex = 1;
+        _speedIndex = 0;
         _gapMm = 3;
 
         RebuildPreview();

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
 using System.Reactive.Linq;
@@ -66,6 +67,7 @@ public class ConnectionTests
         Assert.Equal("Принтер не подключён", vm.ChipText);
         Assert.Equal("Отключено", vm.ToastText);
         Assert.False(vm.PrinterPage.HasMileage);
+        Assert.Equal(("—", "—", "—", "—"), (vm.PrinterPage.SpeedText, vm.PrinterPage.DarkText, vm.PrinterPage.LabelSizeText, vm.PrinterPage.SensorText));
     }
 
     [AvaloniaFact]
@@ -104,11 +106,14 @@ public class ConnectionTests
         Assert.True(vm.Settings.IsNetworkDhcp);
 
         // «Обновить данные» reads the printer again.
+        var raised = new List<string?>();
+        ((INotifyPropertyChanged)vm).PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         rig.Printer.Handle("^S3");
         rig.Printer.Handle("~S,PAUSE");
         await page.ShellRefreshCommand!.Execute();
         Assert.Equal("3 ips", page.SpeedText);
         Assert.Equal("Пауза", vm.ChipText);
         Assert.False(vm.StatusIsOk);
+        Assert.Contains(nameof(vm.HasStatus), raised);
     }
 }

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Reactive.Linq;
 using Avalonia.Headless.XUnit;
 
@@ -10,6 +11,8 @@ public class DiagnosticsTests
     {
         using var rig = await Rig.StartAsync();
         var page = rig.Vm.Diagnostics;
+        var raised = new List<string?>();
+        ((INotifyPropertyChanged)page).PropertyChanged += (_, e) => raised.Add(e.PropertyName);
 
         rig.Printer.Handle("~S,PAUSE");
         await page.RunStatusCommand.Execute();
@@ -21,6 +24,7 @@ public class DiagnosticsTests
 
         await page.RunCommunicationCommand.Execute();
         Assert.Matches(@"^Ответ за \d+ мс · G530 V1\.002$", page.Communication);
+        Assert.Contains(nameof(page.HasCommunication), raised);
 
         await page.RunDotTestCommand.Execute();
         Assert.Equal((64, 2, 1), (page.Dots.Count, page.DeadDots, page.WeakDots));

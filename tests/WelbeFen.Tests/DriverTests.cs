@@ -66,6 +66,8 @@ public class DriverTests
         await rig.Refreshed();
         Assert.Equal("Подключено: " + rig.PtyPath, vm.ToastText);
         Assert.False(vm.HasNetworkAddress);
+        // A new search probes the wired ports through the same driver; the USB link stays open.
+        await vm.ScanPortsCommand.Execute();
         await vm.Diagnostics.RunDotTestCommand.Execute();
         Assert.Equal(64, vm.Diagnostics.Dots.Count);
 

@@ -67,6 +67,9 @@ public class RulesTests
         Assert.Equal((245, 514400, 1286), (m.CutterCounter, m.LabelCount, m.PrintLengthMeters));
         Assert.True(ConfigParserService.ParseMileage("Label Count : 99999999999").IsEmpty);
 
+        var files = ConfigParserService.ParseMemoryDirectory("LOGO GRF 12 KB\r\nFORM1 TXT\r\n");
+        Assert.Equal(new[] { ("LOGO", "12 KB"), ("FORM1", "") }, files.Select(f => (f.Name, f.Size)));
+
         // Median 12.5 Ω, between the two middle values: dead below 2.5 Ω, weak below 7.5 Ω.
         var dots = ConfigParserService.ParseDotResistance("R0 = 40\r\nR1 = 2\r\nR2 = 5\r\nR3 = 20");
         Assert.Equal(new[] { "Норма", "Не печатает", "Ослаблена", "Норма" }, dots.Select(d => d.Verdict));

@@ -18,6 +18,8 @@ public class StartTests
         var vm = (MainWindowViewModel)window.DataContext!;
         window.Show();
         await TestApp.WaitUntil(() => !vm.IsLoading);
+        // Before anything is read, the highlighted speed is the one Apply sends.
+        Assert.Equal(vm.Settings.Speed, vm.Settings.Speeds.Single(o => o.IsSelected).Value);
 
         var navButtons = window.GetVisualDescendants().OfType<Button>()
             .Where(b => b.Classes.Contains("navItem")).ToList();
