@@ -8,12 +8,12 @@ using Microsoft.Win32;
 namespace WelbeFen.Service;
 
 /// <summary>
-/// Обнаружение Bluetooth-принтеров GoDEX на Windows (#27).
+/// Обнаружение Bluetooth-принтеров GoDEX на Windows.
 ///
 /// Виртуальный COM-порт Bluetooth-сопряжения — это SPP-порт, и опрашивать каждый
 /// сопряжённый SPP-порт нельзя: чужое устройство получило бы ложную команду.
 /// Поэтому фильтрация сперва идёт по имени устройства: принтеры GoDEX объявляются
-/// строкой вида «GODEX EZ6250i SN:...» (#31). К остальным мы не обращаемся вовсе.
+/// строкой вида «GODEX EZ6250i SN:...». К остальным мы не обращаемся вовсе.
 ///
 /// Пары COM-порт–устройство читаются из реестра Windows.
 /// </summary>
@@ -38,7 +38,7 @@ public static class BluetoothPortDiscovery
         // whose name could be checked.
         var godex = active.Where(p => p.IsOutgoing).ToList();
         var kept = godex.Where(p => IsGodexName(p.DeviceName)).ToList();
-        // #31: Bluetooth-порты сопряжённых клавиатур, наушников и прочих устройств не опрашиваем.
+        // Bluetooth-порты сопряжённых клавиатур, наушников и прочих устройств не опрашиваем.
         var skipped = godex.Count - kept.Count;
         if (skipped > 0)
             log(LogDirection.Info, $"Bluetooth: пропущено устройств без «GODEX» в имени: {skipped}");
@@ -57,7 +57,7 @@ public static class BluetoothPortDiscovery
         return results;
     }
 
-    /// <summary>Принтер GoDEX — судя по строке имени устройства из реестра (#31).</summary>
+    /// <summary>Принтер GoDEX — судя по строке имени устройства из реестра.</summary>
     public static bool IsGodexName(string name) =>
         name.IndexOf("godex", StringComparison.OrdinalIgnoreCase) >= 0;
 
@@ -100,7 +100,7 @@ public static class BluetoothPortDiscovery
     }
 
     /// <summary>
-    /// #63: повторная проба порта по имени COM; если порта нет среди сопряжённых,
+    /// Повторная проба порта по имени COM; если порта нет среди сопряжённых,
     /// пробуем его без имени устройства.
     /// </summary>
     public static Task<PortInfo> ReprobeAsync(string comPort)
