@@ -26,7 +26,7 @@ public static class NetworkAddressRules
             return "Укажите шлюз в виде 192.168.1.1";
         }
 
-        var hostBits = (uint)~maskValue;
+        var hostBits = ~maskValue;
         // Host bits must be a contiguous low run (x & (x+1) == 0), and fewer than 3 host bits
         // (/31, /32) or a zero mask leaves no usable host range.
         if (maskValue == 0 || (hostBits & (hostBits + 1)) != 0 || hostBits < 3)

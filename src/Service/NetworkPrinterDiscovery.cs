@@ -37,7 +37,7 @@ public static class NetworkPrinterDiscovery
         // drops a host that appears in both with the same port.
         var targets = known
             .Select(k => (k.Host, k.Port))
-            .Concat(hosts.Select(host => (host, 9100)))
+            .Concat(hosts.Select(host => (host, PortInfo.DefaultNetworkPort)))
             .Distinct()
             .ToList();
         var open = await ScanOpenAsync(targets);
@@ -382,7 +382,7 @@ public static class NetworkPrinterDiscovery
                     continue;
                 }
                 // A missing or non-positive port number falls back to the raw printing port 9100.
-                var tcpPort = port.GetValue("PortNumber") is int p && p > 0 ? p : 9100;
+                var tcpPort = port.GetValue("PortNumber") is int p && p > 0 ? p : PortInfo.DefaultNetworkPort;
                 // The driver or queue name containing "godex" marks the printer without a network
                 // query.
                 var isGodex = Contains(driver, "godex") || Contains(queueName, "godex");

@@ -81,7 +81,7 @@ public class PrinterConnectionService
     /// port number.
     /// </summary>
     public int NetworkTcpPort
-        => IsNetworkConnection ? _currentPort?.TcpPort ?? 9100 : 9100;
+        => IsNetworkConnection ? _currentPort?.TcpPort ?? PortInfo.DefaultNetworkPort : PortInfo.DefaultNetworkPort;
 
     /// <summary>
     /// Single-slot lock serialising all driver and direct-channel traffic; every successful Wait
@@ -323,7 +323,7 @@ public class PrinterConnectionService
             _printer.Send("~S,CHECK");
             // A port counts as a printer only if the status reply parses to a non-empty first
             // field; any exception means no printer.
-            return ConfigParserService.ParseStatus(_printer.Read(2, 1500)).Item1.Length > 0;
+            return ConfigParserService.ParseStatus(_printer.Read(2, 1500)).Code.Length > 0;
         }
         catch (Exception)
         {
@@ -360,10 +360,9 @@ public class PrinterConnectionService
                 if (port.IsRemote)
                 {
                     AddLog(LogDirection.Info, $"Подключение к {port.DisplayName}…");
-                    IPrinterTransport remote = await OpenRemoteAsync(port);
                     // Assigned before the check so the catch block can dispose it if
                     // CheckRemoteAnswers throws.
-                    _remote = remote;
+                    _remote = await OpenRemoteAsync(port);
                     if (!CheckRemoteAnswers(_remote))
                     {
                         _remote.Dispose();
@@ -475,7 +474,7 @@ public class PrinterConnectionService
     }
 
     /// <summary>Чтение через прямой канал, если он открыт, иначе через DLL.</summary>
-    private string TransportRead(int idleReads = 6, int maxTotalMs = 40000)
+    private string TransportRead(int idleReads = 6, int maxTotalMs = MaxReadMs)
     {
         return _remote != null
             ? _remote.Read(idleReads, maxTotalMs)
@@ -549,7 +548,7 @@ public class PrinterConnectionService
     /// Все обращения к DLL и прямому каналу упорядочиваем блокировкой;
     /// ждём её не дольше waitMs.
     /// </summary>
-    private bool TryEnterDriver(string operation, int waitMs = 10000)
+    private bool TryEnterDriver(string operation, int waitMs = DriverWaitMs)
     {
         if (_io.Wait(waitMs))
             return true;
@@ -599,7 +598,7 @@ public class PrinterConnectionService
     }
 
     public Task<string> QueryAsync(string command, bool enableImmediateResponse = false,
-        int idleReads = 3, int timeoutMs = 12000, bool dropIfEmpty = true)
+        int idleReads = 3, int timeoutMs = DefaultTimeoutMs, bool dropIfEmpty = true)
     {
         // The same timeoutMs bounds both the worker wait and, inside QueryCore, the lock wait and
         // the read.
@@ -640,7 +639,7 @@ public class PrinterConnectionService
         if (!EnsureConnected())
             return string.Empty;
         // Блокировку ждём не дольше, чем оставляет время запроса.
-        if (!TryEnterDriver($"Запрос «{command}» не выполнен", Math.Clamp(timeoutMs - 1500, 0, 10000)))
+        if (!TryEnterDriver($"Запрос «{command}» не выполнен", Math.Clamp(timeoutMs - ReadMarginMs, 0, DriverWaitMs)))
             return string.Empty;
 
         try
@@ -720,9 +719,9 @@ public class PrinterConnectionService
     /// Время на чтение: остаток времени запроса за вычетом запаса, от 500 мс до 40 с.
     /// </summary>
     private static int ReadBudget(int timeoutMs, Stopwatch elapsed)
-        => (int)Math.Clamp(timeoutMs - elapsed.ElapsedMilliseconds - 1500, 500, 40000);
+        => (int)Math.Clamp(timeoutMs - elapsed.ElapsedMilliseconds - ReadMarginMs, 500, MaxReadMs);
 
-    private async Task<T> WithTimeout<T>(Task<T> worker, string timeoutMessage, T fallback, int timeoutMs = 12000)
+    private async Task<T> WithTimeout<T>(Task<T> worker, string timeoutMessage, T fallback, int timeoutMs = DefaultTimeoutMs)
     {
         try
         {
@@ -742,7 +741,7 @@ public class PrinterConnectionService
     {
         try
         {
-            await worker.WaitAsync(TimeSpan.FromMilliseconds(12000));
+            await worker.WaitAsync(TimeSpan.FromMilliseconds(DefaultTimeoutMs));
         }
         catch (TimeoutException)
         {
@@ -784,7 +783,7 @@ public class PrinterConnectionService
             {
                 string result = TransportRead(
                     6,
-                    ReadBudget(12000, stopwatch));
+                    ReadBudget(DefaultTimeoutMs, stopwatch));
                 if (!string.IsNullOrWhiteSpace(result))
                     AddLog(LogDirection.Received, Compact(result));
                 return result;

@@ -450,7 +450,7 @@ public class MainWindowViewModel : ViewModelBase
     private static bool TryParseHost(string text, out string host, out int port)
     {
         host = string.Empty;
-        port = 9100;
+        port = PortInfo.DefaultNetworkPort;
 
         // Null is treated as empty. Text containing a space is rejected outright.
         var value = (text ?? string.Empty).Trim();

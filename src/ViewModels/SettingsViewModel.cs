@@ -176,12 +176,12 @@ public class SettingsViewModel : SectionViewModel
     }
 
     // 0..40 mm.
-    public double StopPositionMin => 0;
-    public double StopPositionMax => 40;
+    public double StopPositionMin => PrinterCommands.StopPositionMin;
+    public double StopPositionMax => PrinterCommands.StopPositionMax;
 
     // Printer-local coordinate range in dots.
-    public int OffsetMin => -100;
-    public int OffsetMax => 100;
+    public int OffsetMin => PrinterCommands.OffsetMin;
+    public int OffsetMax => PrinterCommands.OffsetMax;
 
     public string OffsetXMmText => FormatOffsetMm(OffsetX);
     public string OffsetYMmText => FormatOffsetMm(OffsetY);
