@@ -20,7 +20,7 @@ namespace WelbeFen.Service
             Thread.Sleep(150);
             readAvailable(); // выбрасываем эхо смены режима
 
-            string statusRaw = Exchange(write, readAvailable, "~S,CHECK", 300, 2500);
+            string statusRaw = Exchange(write, readAvailable, PrinterCommands.GetStatus, 300, 2500);
             // If the first reply is not a status line the device is treated as not an EZPL printer
             // and the configuration is never requested.
             if (!IsStatusReply(statusRaw))
@@ -34,7 +34,7 @@ namespace WelbeFen.Service
             if (readConfig)
             {
                 var config = ConfigParserService.ParseConfig(
-                    Exchange(write, readAvailable, "^XGET,CONFIG", 500, 4000));
+                    Exchange(write, readAvailable, PrinterCommands.GetConfig, 500, 4000));
                 model = config.Model;
                 serial = config.SerialNumber;
             }

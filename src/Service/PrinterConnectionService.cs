@@ -318,9 +318,9 @@ public class PrinterConnectionService
             OpenPort(port);
             // Immediate mode must be on before ~S,CHECK for the printer to answer at once; the
             // short pause lets it take effect.
-            _printer.Send("^XSET,IMMEDIATE,1");
+            _printer.Send(PrinterCommands.EnableImmediateResponse);
             Thread.Sleep(120);
-            _printer.Send("~S,CHECK");
+            _printer.Send(PrinterCommands.GetStatus);
             // A port counts as a printer only if the status reply parses to a non-empty first
             // field; any exception means no printer.
             return ConfigParserService.ParseStatus(_printer.Read(2, 1500)).Code.Length > 0;
@@ -457,9 +457,9 @@ public class PrinterConnectionService
     /// </summary>
     private static bool CheckRemoteAnswers(IPrinterTransport transport)
     {
-        transport.Send("^XSET,IMMEDIATE,1");
+        transport.Send(PrinterCommands.EnableImmediateResponse);
         Thread.Sleep(150);
-        transport.Send("~S,CHECK");
+        transport.Send(PrinterCommands.GetStatus);
         // Up to 4 idle reads within 6 s total; only a reply recognised as a status answer counts.
         return EzplProbe.IsStatusReply(transport.Read(idleReads: 4, maxTotalMs: 6000));
     }
@@ -617,7 +617,7 @@ public class PrinterConnectionService
         if (_printInfoUnsupported)
             return new PrinterMileage();
 
-        string reply = await QueryAsync("^XGET,PRINTINFO");
+        string reply = await QueryAsync(PrinterCommands.GetPrintInfo);
         PrinterMileage mileage = ConfigParserService.ParseMileage(reply);
 
         // Silence counts as unsupported only while still connected, so a lost link doesn't
@@ -649,7 +649,7 @@ public class PrinterConnectionService
 
             if (enableImmediateResponse)
             {
-                TransportSend("^XSET,IMMEDIATE,1");
+                TransportSend(PrinterCommands.EnableImmediateResponse);
                 Thread.Sleep(120);
             }
 
@@ -694,13 +694,13 @@ public class PrinterConnectionService
     private bool StillAnswers(string command, int timeoutMs, Stopwatch watch)
     {
         // Тишина на сам запрос статуса — уже потеря связи.
-        if (command == "~S,CHECK") return false;
+        if (command == PrinterCommands.GetStatus) return false;
 
         try
         {
-            TransportSend("^XSET,IMMEDIATE,1");
+            TransportSend(PrinterCommands.EnableImmediateResponse);
             Thread.Sleep(120);
-            TransportSend("~S,CHECK");
+            TransportSend(PrinterCommands.GetStatus);
             if (!EzplProbe.IsStatusReply(TransportRead(
                     2, Math.Min(DisconnectWaitMs, ReadBudget(timeoutMs, watch)))))
                 return false;

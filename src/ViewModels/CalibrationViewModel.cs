@@ -22,18 +22,18 @@ public class CalibrationViewModel : SectionViewModel
         // Auto-sensing only measures the media; it does not change which sensor is active, so
         // ActiveSensor is left as it was.
         AutoSensingCommand = ReactiveCommand.CreateFromTask(() => RunAsync(
-            () => Printer.SendAsync("~S,SENSOR"),
+            () => Printer.SendAsync(PrinterCommands.AutoSensing),
             "Принтер измерил материал и запомнил зазор", ""));
-        ReflectiveCommand = ReactiveCommand.CreateFromTask(() => ApplySensorAsync("^G0", "Датчик на отражение"));
-        SeeThroughCommand = ReactiveCommand.CreateFromTask(() => ApplySensorAsync("^G1", "Датчик на просвет"));
-        AutoSensorCommand = ReactiveCommand.CreateFromTask(() => ApplySensorAsync("^G2", "Датчик режим-авто"));
+        ReflectiveCommand = ReactiveCommand.CreateFromTask(() => ApplySensorAsync(PrinterCommands.ReflectiveSensor, "Датчик на отражение"));
+        SeeThroughCommand = ReactiveCommand.CreateFromTask(() => ApplySensorAsync(PrinterCommands.SeeThroughSensor, "Датчик на просвет"));
+        AutoSensorCommand = ReactiveCommand.CreateFromTask(() => ApplySensorAsync(PrinterCommands.AutoSensor, "Датчик режим-авто"));
         ClearCalibrationCommand = ReactiveCommand.CreateFromTask(() => RunAsync(
-            () => Printer.SendAsync("~S,CSENSOR"), "Калибровка датчиков сброшена", ""));
+            () => Printer.SendAsync(PrinterCommands.ClearSensorCalibration), "Калибровка датчиков сброшена", ""));
         ReadSensorsCommand = ReactiveCommand.CreateFromTask(ReadSensorsAsync);
         FeedCommand = ReactiveCommand.CreateFromTask(() => RunAsync(
-            () => Printer.SendAsync("~S,FEED"), "Подача материала выполнена", ""));
+            () => Printer.SendAsync(PrinterCommands.Feed), "Подача материала выполнена", ""));
         CancelCommand = ReactiveCommand.CreateFromTask(() => RunAsync(
-            () => Printer.SendAsync("~S,CANCEL"), "Ошибка сброшена", ""));
+            () => Printer.SendAsync(PrinterCommands.CancelError), "Ошибка сброшена", ""));
     }
 
     /// <summary>Показания датчиков, полученные по ^XGET,SENSORSTATUS.</summary>
@@ -79,7 +79,7 @@ public class CalibrationViewModel : SectionViewModel
             // The 300 ms pause gives the printer time to apply the sensor choice before ~S,SENSOR
             // starts the measurement.
             await Task.Delay(300);
-            await Printer.SendAsync("~S,SENSOR");
+            await Printer.SendAsync(PrinterCommands.AutoSensing);
             // Only a printer still on the link has taken the sensor choice.
             if (Printer.IsConnected) ActiveSensor = command;
         }, $"{label}: датчик задан и откалиброван", "");
@@ -92,7 +92,7 @@ public class CalibrationViewModel : SectionViewModel
     {
         await RunAsync(async () =>
         {
-            string response = await Printer.QueryAsync("^XGET,SENSORSTATUS", false, 3, 12000, true);
+            string response = await Printer.QueryAsync(PrinterCommands.GetSensorStatus, false, 3, 12000, true);
             // A blank or whitespace reply is stored as empty, so HasSensorReading is false and the
             // "no readings" message is shown.
             SensorReading = string.IsNullOrWhiteSpace(response) ? string.Empty : response.Trim();

@@ -31,7 +31,7 @@ public class DiagnosticsViewModel : SectionViewModel
         RunBuzzerCommand = ReactiveCommand.CreateFromTask(RunBuzzerAsync);
         RunCutterCommand = ReactiveCommand.CreateFromTask(RunCutterAsync);
         PrintHeadTestCommand = ReactiveCommand.CreateFromTask(() => RunAsync(
-            () => Printer.SendAsync("~T"), "Тестовый узор печатающей головки отправлен на печать", ""));
+            () => Printer.SendAsync(PrinterCommands.PrintHeadTest), "Тестовый узор печатающей головки отправлен на печать", ""));
     }
 
     private ObservableCollection<DotTestResult> _dots = new();
@@ -148,7 +148,7 @@ public class DiagnosticsViewModel : SectionViewModel
         {
             // Reading every head element can be slow, so this query allows 10 and 90000 where the
             // other queries use 3 and 12000.
-            string response = await Printer.QueryAsync("^XGET,TPHRESISTANCE", false, 10, 90000, true);
+            string response = await Printer.QueryAsync(PrinterCommands.GetDotResistance, false, 10, 90000, true);
             // An empty reply gives an empty list, so the counters become 0 and the "no values
             // returned" text is shown.
             System.Collections.Generic.List<DotTestResult> results = ConfigParserService.ParseDotResistance(response);
@@ -224,7 +224,7 @@ public class DiagnosticsViewModel : SectionViewModel
             // The stopwatch covers only the query, so the time shown includes the printer's reply
             // time but not the parsing.
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-            string response = await Printer.QueryAsync("^XGET,CONFIG", false, 3, 12000, true);
+            string response = await Printer.QueryAsync(PrinterCommands.GetConfig, false, 3, 12000, true);
             stopwatch.Stop();
 
             // An empty reply is shown as "not responding" and is not parsed, so the model and
@@ -251,7 +251,7 @@ public class DiagnosticsViewModel : SectionViewModel
         {
             // This is the only query here that passes true as the second argument, unlike the ^X
             // queries.
-            string response = await Printer.QueryAsync("~S,CHECK", true, 3, 12000, true);
+            string response = await Printer.QueryAsync(PrinterCommands.GetStatus, true, 3, 12000, true);
             (string code, string description, _) = ConfigParserService.ParseStatus(response);
             StatusCode = code;
             StatusText = description;
@@ -268,11 +268,11 @@ public class DiagnosticsViewModel : SectionViewModel
     {
         await RunAsync(async () =>
         {
-            await Printer.SendAsync("^XSET,BUZZER,1");
+            await Printer.SendAsync(PrinterCommands.EnableBuzzer);
             // The buzzer stays on until the second command, so the 1200 ms delay sets how long it
             // sounds. If the first send fails, the off command is never sent.
             await Task.Delay(1200);
-            await Printer.SendAsync("^XSET,BUZZER,0");
+            await Printer.SendAsync(PrinterCommands.DisableBuzzer);
         }, "Звук включен на 1,2 секунды", "");
     }
 
@@ -283,10 +283,10 @@ public class DiagnosticsViewModel : SectionViewModel
     {
         await RunAsync(async () =>
         {
-            await Printer.SendAsync("~S,FEED");
+            await Printer.SendAsync(PrinterCommands.Feed);
             // The 200 ms pause lets the feed begin before the cut command is sent.
             await Task.Delay(200);
-            await Printer.SendAsync("^XSETCUT,DOCUTTING,1");
+            await Printer.SendAsync(PrinterCommands.CutOnce);
         }, "Подача и отрез выполнены", "");
     }
 

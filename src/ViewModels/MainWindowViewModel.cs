@@ -268,7 +268,7 @@ public class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        var statusResponse = await Printer.QueryAsync("~S,CHECK", true, 2, 12000, true);
+        var statusResponse = await Printer.QueryAsync(PrinterCommands.GetStatus, true, 2, 12000, true);
         var (code, description, ready) = ConfigParserService.ParseStatus(statusResponse);
         StatusCode = code;
         // An empty code means no parsable answer, so the parser's description is replaced with the
@@ -283,7 +283,7 @@ public class MainWindowViewModel : ViewModelBase
         PrinterPage.ApplyStatus(code, StatusIsOk, ready);
         Diagnostics.ApplyStatus(code, StatusDescription, StatusIsOk);
 
-        var configText = await Printer.QueryAsync("^XGET,CONFIG", false);
+        var configText = await Printer.QueryAsync(PrinterCommands.GetConfig, false);
         var config = ConfigParserService.ParseConfig(configText);
         // An empty config leaves the previous model, serial and detail in place instead of
         // blanking them.

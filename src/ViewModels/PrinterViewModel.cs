@@ -71,7 +71,7 @@ public class PrinterViewModel : SectionViewModel
     /// </summary>
     public string DumpModeTitle => IsDumpMode ? "Режим дампа включён" : "Режим дампа";
 
-    private string _commandText = "^XGET,CONFIG";
+    private string _commandText = PrinterCommands.GetConfig;
     public string CommandText { get => _commandText; set => this.RaiseAndSetIfChanged(ref _commandText, value); }
 
     public ObservableCollection<ActionTile> Tiles { get; } = new();
@@ -218,16 +218,16 @@ public class PrinterViewModel : SectionViewModel
         // The third argument is only the text shown on the tile and in the success message; the
         // tile action decides what is actually sent.
         Tiles.Add(CreateTile("Тестовая печать", "IconPrinter", "Печать тестовой маркировки", TestLabelAsync, TileKind.Action));
-        Tiles.Add(CreateTile("Калибровка", "IconTarget", "~S,SENSOR", AutoSensingAsync));
-        Tiles.Add(CreateTile("Подача материала", "IconFeed", "~S,FEED", () => Printer.SendAsync("~S,FEED")));
-        Tiles.Add(CreateTile("Самопроверка/Получение IP-адреса", "IconDoc", "~V", () => Printer.SendAsync("~V")));
-        Tiles.Add(CreateTile("Тест печатающей головки", "IconChip", "~T", () => Printer.SendAsync("~T")));
+        Tiles.Add(CreateTile("Калибровка", "IconTarget", PrinterCommands.AutoSensing, AutoSensingAsync));
+        Tiles.Add(CreateTile("Подача материала", "IconFeed", PrinterCommands.Feed, () => Printer.SendAsync(PrinterCommands.Feed)));
+        Tiles.Add(CreateTile("Самопроверка/Получение IP-адреса", "IconDoc", PrinterCommands.SelfTest, () => Printer.SendAsync(PrinterCommands.SelfTest)));
+        Tiles.Add(CreateTile("Тест печатающей головки", "IconChip", PrinterCommands.PrintHeadTest, () => Printer.SendAsync(PrinterCommands.PrintHeadTest)));
         Tiles.Add(CreateTile("Тест звука", "IconGauge", "^XSET,BUZZER", BuzzerAsync));
         Tiles.Add(CreateTile("Тест отрезчика", "IconSliders", "^XSETCUT,DOCUTTING", CutterAsync));
-        Tiles.Add(CreateTile("Состояние", "IconCheck", "~S,CHECK", QueryStatusAsync));
-        Tiles.Add(CreateTile("Очистить буфер", "IconCancel", "~S,BUFCLR", () => Printer.SendAsync("~S,BUFCLR")));
-        Tiles.Add(CreateTile("Перезапустить принтер", "IconReboot", "~Z", ResetAsync, TileKind.Danger));
-        Tiles.Add(CreateTile("Заводские настройки", "IconWarn", "^Z", FactoryResetAsync, TileKind.Danger));
+        Tiles.Add(CreateTile("Состояние", "IconCheck", PrinterCommands.GetStatus, QueryStatusAsync));
+        Tiles.Add(CreateTile("Очистить буфер", "IconCancel", PrinterCommands.ClearBuffer, () => Printer.SendAsync(PrinterCommands.ClearBuffer)));
+        Tiles.Add(CreateTile("Перезапустить принтер", "IconReboot", PrinterCommands.ResetPrinter, ResetAsync, TileKind.Danger));
+        Tiles.Add(CreateTile("Заводские настройки", "IconWarn", PrinterCommands.FactoryReset, FactoryResetAsync, TileKind.Danger));
     }
 
     public void SetPages(System.Collections.IEnumerable pages) => _pages = pages;
@@ -351,29 +351,29 @@ public class PrinterViewModel : SectionViewModel
     private async Task TestLabelAsync()
     {
         // A small real label.
-        await Printer.SendAsync("^P1\r\n^L\r\nAB,20,10,1,1,0,0,CYLAVIO\r\nBQ,20,45,2,2,30,0,0,12345678\r\nE");
+        await Printer.SendAsync(PrinterCommands.TestLabel);
     }
 
     private async Task AutoSensingAsync()
     {
-        await Printer.SendAsync("~S,SENSOR");
+        await Printer.SendAsync(PrinterCommands.AutoSensing);
     }
 
     private async Task BuzzerAsync()
     {
-        await Printer.SendAsync("^XSET,BUZZER,1");
+        await Printer.SendAsync(PrinterCommands.EnableBuzzer);
         // Sounds the buzzer for about 1.2 s and then turns it off; if the first send throws, the
         // off command is never sent.
         await Task.Delay(1200);
-        await Printer.SendAsync("^XSET,BUZZER,0");
+        await Printer.SendAsync(PrinterCommands.DisableBuzzer);
     }
 
     private async Task CutterAsync()
     {
         // Feeds first so there is material under the blade, then waits briefly before cutting.
-        await Printer.SendAsync("~S,FEED");
+        await Printer.SendAsync(PrinterCommands.Feed);
         await Task.Delay(200);
-        await Printer.SendAsync("^XSETCUT,DOCUTTING,1");
+        await Printer.SendAsync(PrinterCommands.CutOnce);
     }
 
     public Task RefreshStatusAsync() => RunAsync(QueryStatusAsync, failureMessage: "Ошибка опроса состояния");
@@ -384,7 +384,7 @@ public class PrinterViewModel : SectionViewModel
     private async Task QueryStatusAsync()
     {
         // Runs through RunAsync, so a second press while busy is dropped.
-        var raw = await Printer.QueryAsync("~S,CHECK", true, 3, 12000);
+        var raw = await Printer.QueryAsync(PrinterCommands.GetStatus, true, 3, 12000);
         var (code, text, remaining) = ConfigParserService.ParseStatus(raw);
         StatusCode = code.Length > 0 ? code : "—";
         // We ask the printer itself, so a silent printer reports as such and
@@ -416,7 +416,7 @@ public class PrinterViewModel : SectionViewModel
             return;
         }
 
-        await Printer.SendAsync("~Z");
+        await Printer.SendAsync(PrinterCommands.ResetPrinter);
     }
 
     private async Task FactoryResetAsync()
@@ -428,11 +428,11 @@ public class PrinterViewModel : SectionViewModel
             return;
         }
 
-        await Printer.SendAsync("^Z");
+        await Printer.SendAsync(PrinterCommands.FactoryReset);
         // Gives the reset time to take effect before the restart; if the reset send throws, no
         // restart is sent.
         await Task.Delay(1500);
-        await Printer.SendAsync("~Z");
+        await Printer.SendAsync(PrinterCommands.ResetPrinter);
     }
 
     private async Task ToggleDumpAsync()
@@ -441,12 +441,12 @@ public class PrinterViewModel : SectionViewModel
         // completes without throwing.
         if (IsDumpMode)
         {
-            await Printer.SendAsync("~S,FEED");
+            await Printer.SendAsync(PrinterCommands.Feed);
             IsDumpMode = false;
             return;
         }
 
-        await Printer.SendAsync("~S,DUMP");
+        await Printer.SendAsync(PrinterCommands.EnterDumpMode);
         IsDumpMode = true;
     }
 

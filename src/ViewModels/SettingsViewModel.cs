@@ -340,7 +340,7 @@ public class SettingsViewModel : SectionViewModel
         {
             // The configuration text can take several seconds to arrive, so the first
             // probe waits up to 12 s.
-            var raw = await Printer.QueryAsync("^XGET,CONFIG", false, 3, 12000, true);
+            var raw = await Printer.QueryAsync(PrinterCommands.GetConfig, false, 3, 12000, true);
             var config = ConfigParserService.ParseConfig(raw);
             if (config.IsEmpty)
             {
@@ -636,7 +636,7 @@ public class SettingsViewModel : SectionViewModel
 
     private async Task<NetworkSettings> QueryNetworkAsync()
     {
-        var raw = await Printer.QueryAsync("^NS", false, 3, 5000, false);
+        var raw = await Printer.QueryAsync(PrinterCommands.GetNetwork, false, 3, 5000, false);
         return ConfigParserService.ParseNetworkSettings(raw);
     }
 
