@@ -5,7 +5,7 @@ using System.Text;
 namespace WelbeFen.API
 {
     /// <summary>
-    /// Godex Firmware Programming DLL（EZioPGDDLL.dll）をラップした
+    /// Godex ネイティブドライバー DLL（Ezio64）をラップした
     /// <see cref="IPrinterConnection"/> 実装。
     /// </summary>
     /// <remarks>

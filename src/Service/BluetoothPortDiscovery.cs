@@ -92,7 +92,7 @@ public static class BluetoothPortDiscovery
             Kind = PortKind.Bluetooth,
             Name = name,
             ComPort = port.ComPort,
-            Description = !string.IsNullOrWhiteSpace(result?.SerialNumber) ? "S/N " + result!.SerialNumber
+            Description = !string.IsNullOrWhiteSpace(result?.SerialNumber) ? "S/N " + result.SerialNumber
                 : name != port.DeviceName ? port.DeviceName
                 : string.Empty,
             IsVerified = result is not null,

@@ -30,9 +30,7 @@ namespace WelbeFen.Service
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Both Action and all other values map to "TextPrimary"; only Danger differs.
-            return PaletteBrush.ByKey(value is TileKind kind && kind == TileKind.Danger ? "Red" :
-                value is TileKind kindAction && kindAction == TileKind.Action ? "TextPrimary" :
-                    "TextPrimary");
+            return PaletteBrush.ByKey(value is TileKind.Danger ? "Red" : "TextPrimary");
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -151,7 +151,7 @@ public class DiagnosticsViewModel : SectionViewModel
             string response = await Printer.QueryAsync(PrinterCommands.GetDotResistance, false, 10, 90000, true);
             // An empty reply gives an empty list, so the counters become 0 and the "no values
             // returned" text is shown.
-            System.Collections.Generic.List<DotTestResult> results = ConfigParserService.ParseDotResistance(response);
+            List<DotTestResult> results = ConfigParserService.ParseDotResistance(response);
 
             // A new collection is assigned instead of filling the old one, so the Dots setter also
             // raises HasDots.

@@ -8,7 +8,7 @@ namespace WelbeFen.ViewModels;
 /// </summary>
 public class DialogService : ViewModelBase
 {
-    private System.Threading.Tasks.TaskCompletionSource<bool> _pending;
+    private TaskCompletionSource<bool> _pending;
     private bool _isOpen;
     private string _title = string.Empty;
     private string _message = string.Empty;
@@ -45,7 +45,7 @@ public class DialogService : ViewModelBase
         Message = message;
         ConfirmText = confirmText;
         // A new call replaces _pending, and the task from the earlier call is never completed.
-        _pending = new System.Threading.Tasks.TaskCompletionSource<bool>();
+        _pending = new TaskCompletionSource<bool>();
         IsOpen = true;
         return _pending.Task;
     }

@@ -485,7 +485,6 @@ public class PrinterViewModel : SectionViewModel
         StatusCode = string.Empty;
         PrinterStatusText = "Принтер не опрошен";
         StatusIsOk = false;
-        MileageFailed = false;
         HasPreview = false;
         // A new empty collection is assigned, so the notice below is needed for the view to
         // rebind.

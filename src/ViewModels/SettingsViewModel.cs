@@ -305,7 +305,7 @@ public class SettingsViewModel : SectionViewModel
     // Commands
     // ------------------------------------------------------------------
 
-    private System.Collections.Generic.IReadOnlyList<string> BuildCommands()
+    private IReadOnlyList<string> BuildCommands()
     {
         // Sizes are rounded to whole millimetres before sending, e.g. 35.6 mm becomes ^W36.
         var width = (int)Math.Round(LabelWidthMm);
@@ -315,7 +315,7 @@ public class SettingsViewModel : SectionViewModel
         var gap = _labelKind == LabelKind.Continuous ? 0 : (int)Math.Round(GapMm);
         var darkness = (int)Math.Round(Darkness);
 
-        var commands = new System.Collections.Generic.List<string>
+        var commands = new List<string>
         {
             _printerMode == PrinterMode.ThermalTransfer ? "^AT" : "^AD",
             PrinterCommands.SetLabelMode(height, gap),

@@ -14,7 +14,7 @@ public partial class SidebarView : UserControl
     /// Each nav button's Tag is bound to its NavItem, so the clicked item is read back from the
     /// sender.
     /// </summary>
-    private void OnNavClick(object? sender, RoutedEventArgs _e)
+    private void OnNavClick(object? sender, RoutedEventArgs e)
     {
         // Without a MainWindowViewModel as DataContext the click does nothing.
         if (DataContext is not MainWindowViewModel vm) return;
